@@ -29,12 +29,12 @@ namespace ACDUpdate {
             } else {
                 // The flag marks that an item was already written, so commas go only between
                 // items.
-                var first = false;
+                var itemWritten = false;
                 foreach (var item in items) {
-                    if (first) {
+                    if (itemWritten) {
                         LogDebug(",");
                     } else {
-                        first = true;
+                        itemWritten = true;
                     }
 
                     LogDebug(item);
