@@ -104,8 +104,7 @@ namespace ACDUpdate {
             var currentFolder = AppDomain.CurrentDomain.BaseDirectory;
 
             var customPath = currentFolder + CUSTOM_CONFIG;
-            var customInPathExists = File.Exists(customPath);
-            if (customInPathExists) {
+            if (File.Exists(customPath)) {
                 // A failing file is swallowed so the previous settings stay in effect and the
                 // remaining steps still run.
                 try {
