@@ -50,22 +50,22 @@ namespace ACDUpdate {
             // The helper runs elevated and is waited for, so its export finishes before settings
             // are read; it is skipped when the executable is absent.
             if (File.Exists(exportEncryptedPath)) {
-                var c = new Process {
+                var process = new Process {
                     StartInfo = new ProcessStartInfo {
                         FileName = exportEncryptedPath,
                         UseShellExecute = true,
                         Verb = "runas"
                     }
                 };
-                c.Start();
-                c.WaitForExit();
+                process.Start();
+                process.WaitForExit();
             }
 
             new Program().Run();
             // Only temporary until compatibility with AuthControlSettings is no longer neeed
             if (File.Exists(exportEncryptedPath)) {
                 // Runs again with argument "U" only after Run has written the effective file.
-                var c = new Process {
+                var process = new Process {
                     StartInfo = new ProcessStartInfo {
                         FileName = exportEncryptedPath,
                         Arguments = "U",
@@ -73,8 +73,8 @@ namespace ACDUpdate {
                         Verb = "runas"
                     }
                 };
-                c.Start();
-                c.WaitForExit();
+                process.Start();
+                process.WaitForExit();
             }
         }
 
